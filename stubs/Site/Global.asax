@@ -1,0 +1,1 @@
+<%@ Application Inherits="Sitecore.Web.HostApplication" Language="C#" %>
