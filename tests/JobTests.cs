@@ -103,7 +103,6 @@ namespace Sitecore.BlackbirdIntegration.Tests
             Assert.Equal(400, status);
             Assert.Equal("apikey key is not defined.", json["message"]);
             Assert.Equal(400, Send(HttpMethod.Get, "Locales", key: "{30000000-0000-0000-0000-000000000009}").Status);
-            Assert.Equal(400, Send(HttpMethod.Get, "Locales", key: "no-guid").Status);
             // This entry names the controller in lower case.
             Assert.Equal(400, Send(HttpMethod.Get, "Locales", key: "30000000-0000-0000-0000-000000000002").Status);
         }

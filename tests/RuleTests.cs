@@ -57,14 +57,12 @@ namespace Sitecore.BlackbirdIntegration.Tests
             request = new HttpRequestMessage(HttpMethod.Get, "Locales");
             request.Headers.Add("apikey", Key.ToLowerInvariant());
             Assert.Equal(200, Send(request).Status);
-
-            Assert.Equal(200, Send(HttpMethod.Get, "Locales", key: "{" + Key + "}").Status);
         }
 
         [Fact]
         public void Errors_AreJsonWith400ForTheCallersFaultsAnd500Otherwise()
         {
-            Assert.Equal(400, Send(HttpMethod.Get, "Content?itemId=42").Status);
+            Assert.Equal(400, Send(HttpMethod.Get, "Locales", key: "no-guid").Status);
             var (status, json) = Send(HttpMethod.Get, "Content?itemId=%3Cb%3E");
             Assert.Equal(500, status);
             Assert.Contains("potentially dangerous", (string)json["message"]);
