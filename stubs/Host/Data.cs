@@ -79,7 +79,7 @@ namespace Sitecore.Data
                 return null;
             }
 
-            return new Item(data, language, version?.Number ?? data.Versions.Where(v => v.Language == language).Select(v => v.Number).DefaultIfEmpty().Max());
+            return new Item(data, language, version?.Number ?? data.LatestNumber(language));
         }
 
         public Item GetItem(string pathOrId)
@@ -140,6 +140,11 @@ namespace Sitecore.Data.Items
         public readonly List<VersionData> Versions = new List<VersionData>();
 
         public string Path => (Parent?.Path ?? string.Empty) + "/" + Name;
+
+        /// <summary>
+        /// The highest version number in the language, 0 when it has none there.
+        /// </summary>
+        public int LatestNumber(Language language) => Versions.Where(v => v.Language == language).Select(v => v.Number).DefaultIfEmpty().Max();
     }
 
     internal class VersionData
@@ -236,7 +241,7 @@ namespace Sitecore.Data.Items
         /// </summary>
         public Item AddVersion()
         {
-            var number = GetVersions().Select(item => item.Version.Number).DefaultIfEmpty().Max() + 1;
+            var number = _item.Data.LatestNumber(_item.Language) + 1;
             var values = new Dictionary<ID, string>(_item.VersionData?.Values ?? new Dictionary<ID, string>());
             values[Item.CreatedFieldId] = values[Item.UpdatedFieldId] = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
             _item.Data.Versions.Add(new VersionData(_item.Language, number, values));
