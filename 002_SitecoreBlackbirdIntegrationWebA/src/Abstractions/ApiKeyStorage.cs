@@ -79,8 +79,8 @@ namespace Sitecore.BlackbirdIntegration.WebApi.Abstractions
                 if (_apiKeys == null)
                 {
                     Item storageRoot;
-                    // Security is disabled only while reading the root, so the lookup works
-                    // whatever the current user's rights; child reads run under the current user.
+                    // Security is disabled while reading the root and its children, so the lookup
+                    // works whatever the current user's rights.
                     using (new SecurityDisabler())
                     {
                         storageRoot = GetItem(Constants.ApiKeysRootItemId);
@@ -95,13 +95,16 @@ namespace Sitecore.BlackbirdIntegration.WebApi.Abstractions
                     }
 
                     var items = new List<ApiKeyModel>();
-                    foreach (Item child in storageRoot.GetChildren(ChildListOptions.AllowReuse)
-                                             .Where(item => item.TemplateID == Constants.ApiKeyTemplateId))
+                    using (new SecurityDisabler())
                     {
-                        var apiKeyModel = GetApiKey(child);
-                        if (apiKeyModel != null)
+                        foreach (Item child in storageRoot.GetChildren(ChildListOptions.AllowReuse)
+                                                 .Where(item => item.TemplateID == Constants.ApiKeyTemplateId))
                         {
-                            items.Add(apiKeyModel);
+                            var apiKeyModel = GetApiKey(child);
+                            if (apiKeyModel != null)
+                            {
+                                items.Add(apiKeyModel);
+                            }
                         }
                     }
 
