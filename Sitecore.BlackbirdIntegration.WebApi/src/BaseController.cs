@@ -5,7 +5,6 @@ using Sitecore.BlackbirdIntegration.WebApi.Exceptions;
 using Sitecore.BlackbirdIntegration.WebApi.Models;
 using Sitecore.Configuration;
 using Sitecore.Diagnostics;
-using Sitecore.Security.Accounts;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -44,7 +43,7 @@ namespace Sitecore.BlackbirdIntegration.WebApi
         /// </summary>
         protected string SitecoreUser
         {
-            get { return string.IsNullOrEmpty(_sitecoreUser) ? ((Account)Context.User).Name : _sitecoreUser; }
+            get { return string.IsNullOrEmpty(_sitecoreUser) ? Context.User.Name : _sitecoreUser; }
         }
 
         protected override void OnActionExecuting(ActionExecutingContext filterContext)

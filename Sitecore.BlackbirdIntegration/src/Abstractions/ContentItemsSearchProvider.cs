@@ -154,7 +154,7 @@ namespace Sitecore.BlackbirdIntegration.Abstractions
       {
         try
         {
-          if (database.GetItem(pathDataSource) is { } dataSource)
+          if (database.GetItem(pathDataSource) != null)
           {
             return pathDataSource;
           }
@@ -217,11 +217,9 @@ namespace Sitecore.BlackbirdIntegration.Abstractions
 
       using (var context = index.CreateSearchContext())
       {
-        var queryResults = context.GetQueryable<SearchResultItem>()
+        return context.GetQueryable<SearchResultItem>()
           .Filter(item => item.Path.StartsWith(rootPath, StringComparison.OrdinalIgnoreCase))
           .GetResults();
-
-        return queryResults;
       }
     }
   }

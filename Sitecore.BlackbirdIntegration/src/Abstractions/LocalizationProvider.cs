@@ -16,14 +16,12 @@ namespace Sitecore.BlackbirdIntegration.Abstractions
     public IEnumerable<LanguageModel> GetLanguages()
     {
       var defaultLanguage = Sitecore.Configuration.Settings.DefaultLanguage;
-      var languages = LanguageManager.GetLanguages(Helpers.ContentOperationDatabase).Select(language => new LanguageModel
+      return LanguageManager.GetLanguages(Helpers.ContentOperationDatabase).Select(language => new LanguageModel
       {
         DisplayName = language.GetDisplayName(),
         Language = language.Name,
         IsPrimary = string.Equals(language.Name, defaultLanguage, StringComparison.InvariantCultureIgnoreCase)
       }).ToList();
-
-      return languages;
     }
   }
 }
